@@ -100,7 +100,7 @@ public class API : IAPI
     public virtual void InitSession()
     {
         Serilog.Log.Logger.Debug("Call POST to {Url}/Session", _instance.Url);
-        var body = System.Text.Encoding.ASCII.GetBytes($"{{\"username\":\"{_instance.Login}\",\"password\":\"{_instance.Password}\"}}");
+        var body = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { username = _instance.Login, password = _instance.Password }));
         var httpRequest = _instance.CreatePostRequest(_instance.Url + "/Session");
         var stream = httpRequest.GetRequestStream();
         stream.Write(body, 0, body.Length);

@@ -52,7 +52,14 @@ public class Backend
             var request = context.Request;
             var body = new StreamReader(request.InputStream).ReadToEnd();
             var segments = request.Url!.AbsolutePath.Trim('/').Split('/');
-            var (status, reply) = Route(request.HttpMethod, segments, request.QueryString, request.Headers["Authorization"], body);
+            var (status, reply) = (400, (JToken?)null);
+            try
+            {
+                (status, reply) = Route(request.HttpMethod, segments, request.QueryString, request.Headers["Authorization"], body);
+            }
+            catch (JsonReaderException)
+            {
+            }
             context.Response.StatusCode = status;
             if (reply != null)
             {

@@ -18,15 +18,15 @@ public class ApiTests : IDisposable
         _backends.ForEach(backend => backend.Stop());
     }
 
-    // Starts a stand-in on a free loopback port (with the login admin/secret at level 3 when wanted)
+    // Starts a stand-in on a free loopback port (with the login admin and backendPassword at level 3 when wanted)
     // and an API wired to it as a caller does.
-    private API Connect(bool backendWantsLogin = true, bool includeLogin = true, string password = "secret")
+    private API Connect(bool backendWantsLogin = true, bool includeLogin = true, string password = "secret", string backendPassword = "secret")
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
         listener.Stop();
-        var backend = backendWantsLogin ? new Backend(url + "/", "admin", "secret", 3) : new Backend(url + "/");
+        var backend = backendWantsLogin ? new Backend(url + "/", "admin", backendPassword, 3) : new Backend(url + "/");
         backend.Start();
         _backends.Add(backend);
         var provider = new ServiceCollection().ConfigureObroliaServices().BuildServiceProvider();
@@ -49,6 +49,9 @@ public class ApiTests : IDisposable
         Assert.Equal(3, api.Session!.level);
 
         Assert.Throws<WebException>(() => ListAll(Connect(password: "wrong")));
+
+        const string quotedPassword = "s\u00e9\"cret\\";
+        Assert.Equal(0, ListAll(Connect(password: quotedPassword, backendPassword: quotedPassword)).total);
     }
 
     [Fact]
