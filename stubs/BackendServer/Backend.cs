@@ -52,13 +52,15 @@ public class Backend
             var request = context.Request;
             var body = new StreamReader(request.InputStream).ReadToEnd();
             var segments = request.Url!.AbsolutePath.Trim('/').Split('/');
-            var (status, reply) = (400, (JToken?)null);
+            int status;
+            JToken? reply;
             try
             {
                 (status, reply) = Route(request.HttpMethod, segments, request.QueryString, request.Headers["Authorization"], body);
             }
             catch (JsonReaderException)
             {
+                (status, reply) = (400, null);
             }
             context.Response.StatusCode = status;
             if (reply != null)
