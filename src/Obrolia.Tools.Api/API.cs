@@ -235,11 +235,11 @@ public class API : IAPI
         return obj;
     }
 
-    public virtual string RawDelete<T>(T listObjects, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd
+    public virtual string RawDelete<T>(T entity, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd
     {
-        var json = JsonConvert.SerializeObject(listObjects);
+        var json = JsonConvert.SerializeObject(entity);
 
-        var path = (targetPath == IAPI.DefaultTargetPath) ? listObjects.Type.ToString() : targetPath;
+        var path = (targetPath == IAPI.DefaultTargetPath) ? entity.Type.ToString() : targetPath;
 
         var httpRequest = _instance.CreateDeleteRequest(_instance.Url + "/" + path);
 
@@ -264,13 +264,13 @@ public class API : IAPI
         return result;
     }
 
-    public virtual string RawUpdate<T>(T listObjects, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd
+    public virtual string RawUpdate<T>(T entity, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd
     {
-        var path = (targetPath == IAPI.DefaultTargetPath) ? listObjects.Type.ToString() : targetPath;
+        var path = (targetPath == IAPI.DefaultTargetPath) ? entity.Type.ToString() : targetPath;
 
         var httpRequest = _instance.CreatePutRequest(_instance.Url + "/" + path);
 
-        var json = JsonConvert.SerializeObject(listObjects);
+        var json = JsonConvert.SerializeObject(entity);
 
         var bytes = Encoding.UTF8.GetBytes(json);
 
@@ -316,11 +316,11 @@ public class API : IAPI
         return result;
     }
 
-    public virtual string RawCreate<T>(T listObjects, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd
+    public virtual string RawCreate<T>(T entity, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd
     {
-        var path = (targetPath == IAPI.DefaultTargetPath) ? listObjects.Type.ToString() : targetPath;
+        var path = (targetPath == IAPI.DefaultTargetPath) ? entity.Type.ToString() : targetPath;
 
-        var json = JsonConvert.SerializeObject(listObjects);
+        var json = JsonConvert.SerializeObject(entity);
 
         var bytes = Encoding.UTF8.GetBytes(json);
 
@@ -333,9 +333,9 @@ public class API : IAPI
         return RawSend(bytes, targetPath);
     }
 
-    public virtual string RawGet<T>(T listObjects, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd, IEntityGet
+    public virtual string RawGet<T>(T entity, string targetPath = IAPI.DefaultTargetPath) where T : IEntityAdd, IEntityGet
     {
-        var path = (targetPath == IAPI.DefaultTargetPath) ? listObjects.Type.ToString() : targetPath;
+        var path = (targetPath == IAPI.DefaultTargetPath) ? entity.Type.ToString() : targetPath;
 
         var httpRequest = _instance.CreateGetRequest(_instance.Url + "/" + path);
 

@@ -13,14 +13,14 @@ public interface IAPI
 
     void Init(IAPI instance, string rootUrl, bool includeLogin, string login  = "", string pass = "");
 
-    string RawGet<T>(T listObjects, string targetPath = DefaultTargetPath) where T : IEntityAdd, IEntityGet;
+    string RawGet<T>(T entity, string targetPath = DefaultTargetPath) where T : IEntityAdd, IEntityGet;
     string RawGet(string targetPath = DefaultTargetPath);
 
-    string RawUpdate<T>(T listObjects, string targetPath = DefaultTargetPath) where T : IEntityAdd;
+    string RawUpdate<T>(T entity, string targetPath = DefaultTargetPath) where T : IEntityAdd;
 
-    string RawDelete<T>(T listObjects, string targetPath = DefaultTargetPath) where T : IEntityAdd;
+    string RawDelete<T>(T entity, string targetPath = DefaultTargetPath) where T : IEntityAdd;
 
-    string RawCreate<T>(T listObjects, string targetPath = DefaultTargetPath) where T : IEntityAdd;
+    string RawCreate<T>(T entity, string targetPath = DefaultTargetPath) where T : IEntityAdd;
 
     string RawCreate(string targetPath = DefaultTargetPath);
     string RawSend(byte[] body, string targetPath);
