@@ -354,9 +354,7 @@ public class API : IAPI
 
     public virtual string RawGet(string targetPath = IAPI.DefaultTargetPath)
     {
-        var path = targetPath;
-
-        var httpRequest = _instance.CreateGetRequest(_instance.Url + "/" + path);
+        var httpRequest = _instance.CreateGetRequest(_instance.Url + "/" + targetPath);
 
         using var httpResponse = httpRequest.GetResponse();
         if (httpResponse.StatusCode == HttpStatusCode.NoContent)
