@@ -100,7 +100,7 @@ public class API : IAPI
     public virtual void InitSession()
     {
         Serilog.Log.Logger.Debug("Call POST to {Url}/Session", _instance.Url);
-        var body = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { username = _instance.Login, password = _instance.Password }));
+        var body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { username = _instance.Login, password = _instance.Password }));
         var httpRequest = _instance.CreatePostRequest(_instance.Url + "/Session");
         var stream = httpRequest.GetRequestStream();
         stream.Write(body, 0, body.Length);
@@ -113,7 +113,7 @@ public class API : IAPI
         using var responseReader = new System.IO.StreamReader(httpResponse.GetResponseStream());
         var result = responseReader.ReadToEnd();
         _instance.Session = System.Text.Json.JsonSerializer.Deserialize<Session>(result);
-        _instance.Session.SessionExpireAt = System.DateTime.Now.AddMinutes(30);
+        _instance.Session.SessionExpireAt = DateTime.Now.AddMinutes(30);
     }
     public virtual void KillSession()
     {
